@@ -31,7 +31,6 @@ public class LauncherTests {
     }
 
     static Color Renk(string png) { using (var b = new Bitmap(png)) return b.GetPixel(1, 1); }
-    static Color Piksel(Bitmap b, int x, int y) { return b.GetPixel(x, y); }
 
     [Fact]
     public void Render_CubukUcYaziVeVurgu() {
@@ -40,15 +39,15 @@ public class LauncherTests {
         Assert.EndsWith("exit=0", Yardim.Kos("mono", root + "IronArenaLauncher.exe --render " + png + " indir 2730 40 h:web"));
         using (var b = new Bitmap(png)) {
             // 40 % ends at column 79 + round(40 * 517 / 100) = 286: the cap covers 279..292.
-            Assert.Equal(dolgu, Piksel(b, 278, 870)); Assert.Equal(uc, Piksel(b, 279, 870)); Assert.Equal(uc, Piksel(b, 292, 870)); Assert.Equal(zemin, Piksel(b, 293, 870));
-            Assert.Equal(Renk(img + "Btn2850-home-h.png"), Piksel(b, 1100, 870));
-            Assert.Equal(zemin, Piksel(b, 700, 870));
-            Assert.Contains(Enumerable.Range(440, 200), x => Piksel(b, x, 850).R > 150);
+            Assert.Equal(dolgu, b.GetPixel(278, 870)); Assert.Equal(uc, b.GetPixel(279, 870)); Assert.Equal(uc, b.GetPixel(292, 870)); Assert.Equal(zemin, b.GetPixel(293, 870));
+            Assert.Equal(Renk(img + "Btn2850-home-h.png"), b.GetPixel(1100, 870));
+            Assert.Equal(zemin, b.GetPixel(700, 870));
+            Assert.Contains(Enumerable.Range(440, 200), x => b.GetPixel(x, 850).R > 150);
         }
         Assert.EndsWith("exit=0", Yardim.Kos("mono", root + "IronArenaLauncher.exe --render " + png + " tamam p:start"));
-        using (var b = new Bitmap(png)) { Assert.Equal(Renk(img + "Btn2850-start-p.png"), Piksel(b, 700, 870)); Assert.Equal(dolgu, Piksel(b, 590, 870)); }
+        using (var b = new Bitmap(png)) { Assert.Equal(Renk(img + "Btn2850-start-p.png"), b.GetPixel(700, 870)); Assert.Equal(dolgu, b.GetPixel(590, 870)); }
         Assert.EndsWith("exit=0", Yardim.Kos("mono", root + "IronArenaLauncher.exe --render " + png + " bos"));
-        using (var b = new Bitmap(png)) Assert.Equal(zemin, Piksel(b, 100, 870));
+        using (var b = new Bitmap(png)) Assert.Equal(zemin, b.GetPixel(100, 870));
     }
 
     [Fact]
@@ -61,7 +60,7 @@ public class LauncherTests {
         foreach (var v in varsayilan) { var p = v.Split('|'); Assert.Contains(p[1] + "=" + p[2], satirlar); }
         Assert.Contains("Width=1920", satirlar); Assert.Contains("Height=1080", satirlar);
         Assert.Equal(new[] { "[diger]", "a=1", "[sound]", "bgm=1", "x=5" }, satirlar.Take(5).Select(x => x.ToLower()));
-        Assert.Single(satirlar, "[Sound]".ToLower().Equals);
+        Assert.Single(satirlar, l => l.ToLower() == "[sound]");
         Assert.Equal("cozunurluk=1920x1080", File.ReadAllText(ini + ".sonuc.txt"));
     }
 
