@@ -69,8 +69,7 @@ public class LauncherTests {
         string root = Yardim.Istemci();
         var p = Yardim.Baslat("mono", root + "IronArenaLauncher.exe --goster");
         try {
-            string w = null;
-            Assert.True(Yardim.Bekle(() => (w = Yardim.Kos("xdotool", "search --onlyvisible --name ^ObvoDex$").Split('\n')[0]) != "", 30));
+            string w = Yardim.Pencere(30);
             Func<Color> cubuk = () => { Yardim.Kos("import", "-window " + w + " " + root + "ekran.png"); using (var b = new Bitmap(root + "ekran.png")) return b.GetPixel(590, 870); };
             Color dolgu = Renk(Path.Combine(Yardim.Kok, "002_part", "src", "ArenaFill2850.png"));
             Assert.True(Yardim.Bekle(() => cubuk() == dolgu, 30));

@@ -9,8 +9,7 @@ public class UctanUcaTests {
     static string Sunucuyla(string root, string yayin, int release, string bekle) {
         Yardim.Baslat("bash", Path.Combine(Yardim.Kok, "stubs", "run-client.sh") + " " + root + " " + yayin + " " + release);
         Assert.True(Yardim.Bekle(() => Yardim.Log(root).Contains(bekle), 90), Yardim.Log(root));
-        string w = null;
-        Assert.True(Yardim.Bekle(() => (w = Yardim.Kos("xdotool", "search --onlyvisible --name ^ObvoDex$").Split('\n')[0]) != "", 20));
+        string w = Yardim.Pencere(20);
         Thread.Sleep(500);
         return w;
     }

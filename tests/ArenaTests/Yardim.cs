@@ -73,6 +73,12 @@ static class Yardim {
         return p;
     }
 
+    /// <summary>The launcher's visible window, waited for up to sn seconds.</summary>
+    public static string Pencere(int sn) {
+        string w = null;
+        Assert.True(Bekle(() => (w = Kos("xdotool", "search --onlyvisible --name ^ObvoDex$").Split('\n')[0]) != "", sn));
+        return w;
+    }
     public static bool Bekle(Func<bool> f, int sn) { var sw = Stopwatch.StartNew(); while (sw.Elapsed.TotalSeconds < sn) { if (f()) return true; Thread.Sleep(200); } return f(); }
     public static string Log(string root) { string p = Path.Combine(root, ".arena", "launcher.log"); try { return File.ReadAllText(p); } catch (IOException) { return ""; } }
     public static void Bitir(string root) { Kos("pkill", "-f " + root); Thread.Sleep(300); }
