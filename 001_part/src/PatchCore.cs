@@ -20,7 +20,7 @@ internal static class PatchCore {
     /// Only these exact names may sit at the client root. Any other root-level entry in a manifest
     /// is rejected.
     /// </summary>
-    private static readonly string[] RootFiles = { "ObvoDexLauncher.exe", "ObvoDexLauncher.exe.config", "KnightOnLine.exe", "ObvoDex.dll", "D3DX9_43.dll", "Option.exe", "OpenAL32.dll", "wrap_oal.dll", "libvorbisfile.dll", "KOFPL.dll", "Apr_Show.dll", "dsetup.dll", "ONCE-OKU.txt" };
+    private static readonly string[] RootFiles = { "IronArenaLauncher.exe", "IronArenaLauncher.exe.config", "KnightOnLine.exe", "ObvoDex.dll", "D3DX9_43.dll", "Option.exe", "OpenAL32.dll", "wrap_oal.dll", "libvorbisfile.dll", "KOFPL.dll", "Apr_Show.dll", "dsetup.dll", "ONCE-OKU.txt" };
     /// <summary>
     /// A nested path must start with one of these folders and end with one of the allowed
     /// extensions. Other levels are not checked against a list.

@@ -715,7 +715,7 @@ sealed class ArenaLauncher : Form {
                 // The updater is started only when its SHA-256-style hash matches the fixed value,
                 // so a changed file is never run.
                 if (!File.Exists(updater) || PatchCore.HashFile(updater) !=
-                    "ab515a75037c44f924ba6935ffe94296e27b4cc33c795b4d5739143eeb28a220")
+                    "d3b3c3ec69c2effff37dd3129d86c615c8fb54194ad684722104dff3f609041e")
                     throw new IOException("Updater eksik veya doğrulanamadı. Geçiş ZIP'ini yeniden uygulayın.");
                 var psi = new ProcessStartInfo(updater, "--apply " + PatchCore.Quote(root) + " " + session
                     + " " + Process.GetCurrentProcess().Id);

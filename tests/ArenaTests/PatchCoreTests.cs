@@ -7,7 +7,7 @@ using Xunit;
 public class PatchCoreTests {
     [Fact]
     public void ValidateName_KokDosyalariKlasorlerUzantilarVeTehlikeliAdlar() {
-        foreach (var ok in new[] { "ONCE-OKU.txt", "knightonline.exe", "Data/item.tbl", "ui/sub/logo.DDS" }) PatchCore.ValidateName(ok);
+        foreach (var ok in new[] { "ONCE-OKU.txt", "knightonline.exe", "IronArenaLauncher.exe", "Data/item.tbl", "ui/sub/logo.DDS" }) PatchCore.ValidateName(ok);
         foreach (var kotu in new[] { "", "Readme.txt", "Data/x.exe", "Other/x.tbl", "Data/../x.tbl", "Data/./x.tbl", "Data//x.tbl", "Data/x.tbl.", "Data/x.tbl ",
                                      "Data/nul.txt", "Data/COM1.tbl", "Data/CLOCK$.tbl", "/Data/x.tbl", "Data\\x.tbl", "C:/Data/x.tbl", "Data/x?.tbl", "Data/a\u0001.tbl" })
             Assert.ThrowsAny<Exception>(() => PatchCore.ValidateName(kotu));
