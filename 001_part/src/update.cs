@@ -33,9 +33,9 @@ internal static class Updater
   PatchCore.CheckLinks(root);
   // Only a live parent is checked: GetProcessById throws ArgumentException when no process has
   // that id, and that case is swallowed so a launcher that already exited does not block the
-  // update. A running parent must be the launcher inside root, and it gets 30 seconds to exit
-  // before the update is refused.
-  if(parent>0){try{using(var oldProcess=Process.GetProcessById(parent)){string parentPath=oldProcess.MainModule.FileName;if(!string.Equals(parentPath,Path.Combine(root,"IronArenaLauncher.exe"),StringComparison.OrdinalIgnoreCase))throw new IOException("Başlatıcı kimliği doğrulanamadı.");if(!oldProcess.WaitForExit(30000))throw new IOException("Launcher kapanmadı.");}}catch(ArgumentException){}}
+  // update; so is a parent that exits before its module is read. A running parent must be the
+  // launcher inside root, and it gets 30 seconds to exit before the update is refused.
+  if(parent>0){try{using(var oldProcess=Process.GetProcessById(parent)){string parentPath=null;try{parentPath=oldProcess.MainModule.FileName;}catch(Exception)when(oldProcess.HasExited){}if(parentPath!=null&&!string.Equals(parentPath,Path.Combine(root,"IronArenaLauncher.exe"),StringComparison.OrdinalIgnoreCase))throw new IOException("Başlatıcı kimliği doğrulanamadı.");if(!oldProcess.WaitForExit(30000))throw new IOException("Launcher kapanmadı.");}}catch(ArgumentException){}}
   // The named mutex is tried once with no wait, so a second updater on the same root fails at once
   // instead of queuing. An abandoned mutex counts as acquired because its owner has died; it is
   // released only if held.

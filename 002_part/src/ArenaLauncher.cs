@@ -715,7 +715,7 @@ sealed class ArenaLauncher : Form {
                 // The updater is started only when its SHA-256-style hash matches the fixed value,
                 // so a changed file is never run.
                 if (!File.Exists(updater) || PatchCore.HashFile(updater) !=
-                    "d3b3c3ec69c2effff37dd3129d86c615c8fb54194ad684722104dff3f609041e")
+                    "958ac6a02eba88586320c9fcd4416df151aece19746d5878eba41894990243fd")
                     throw new IOException("Updater eksik veya doğrulanamadı. Geçiş ZIP'ini yeniden uygulayın.");
                 var psi = new ProcessStartInfo(updater, "--apply " + PatchCore.Quote(root) + " " + session
                     + " " + Process.GetCurrentProcess().Id);
@@ -897,7 +897,7 @@ sealed class ArenaLauncher : Form {
             } else if ((DateTime.UtcNow - started).TotalMinutes > 2) {
                 timer.Stop(); Log("GAME_WINDOW_TIMEOUT"); exiting = true; Close();
             }
-        } catch (Exception ex) { timer.Stop(); Log(ex.ToString()); }
+        } catch (Exception ex) { timer.Stop(); oyunBekleniyor = false; Log(ex.ToString()); if (!Visible) { Show(); Activate(); } Uyari(ex.Message); }
     }
 
     /// <summary>
