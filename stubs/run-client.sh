@@ -12,7 +12,7 @@ lay=0; if [ "${1:-}" = --lay ]; then lay=1; shift; fi
 dir=${1:?usage: run-client.sh [--lay] FOLDER [RELEASE_FOLDER N]}
 mkdir -p "$dir/.standins"; dir=$(cd "$dir" && pwd); s=$dir/.standins
 bin=${ARENA_BIN:-}
-if [ -z "$bin" ]; then dotnet build "$here/../IronArena.sln" -c Release -v q -nologo >&2; bin=$here/../002_part/bin/Release/net48; fi
+if [ -z "$bin" ]; then dotnet build "$here/../IronArena.sln" -c Release -v q -nologo >&2; bin=$here/../IronArenaLauncher/bin/Release/net48; fi
 cp "$bin/IronArenaLauncher.exe" "$here/IronArenaLauncher.exe.config" "$dir/"
 grep -v dllmap "$here/IronArenaLauncher.exe.config" > "$dir/ObvoDexUpdater.exe.config"
 gcc -shared -fPIC -o "$dir/libarenawinapi.so" "$here/winapi.c" -lX11

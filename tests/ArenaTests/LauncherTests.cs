@@ -19,7 +19,7 @@ public class LauncherTests {
     public void UpdaterPin_TasinanUpdaterinSha256si() {
         byte[] tasinan;
         using (var s = typeof(ArenaLauncher).Assembly.GetManifestResourceStream("ObvoDexUpdater.exe")) { var m = new MemoryStream(); s.CopyTo(m); tasinan = m.ToArray(); }
-        string kaynak = File.ReadAllText(Path.Combine(Yardim.Kok, "002_part", "src", "ArenaLauncher.cs"));
+        string kaynak = File.ReadAllText(Path.Combine(Yardim.Kok, "IronArenaLauncher", "src", "ArenaLauncher.cs"));
         Assert.Equal(Regex.Match(kaynak, "\"([0-9a-f]{64})\"").Groups[1].Value, Yardim.Sha(tasinan));
         string root = Yardim.Klasor();
         UpdaterBootstrap.Ensure(root);
@@ -34,7 +34,7 @@ public class LauncherTests {
 
     [Fact]
     public void Render_CubukUcYaziVeVurgu() {
-        string root = Yardim.Istemci(), png = root + "kare.png", img = Path.Combine(Yardim.Kok, "002_part", "src") + "/";
+        string root = Yardim.Istemci(), png = root + "kare.png", img = Path.Combine(Yardim.Kok, "IronArenaLauncher", "src") + "/";
         Color zemin = Renk(img + "ArenaBg2850.png"), dolgu = Renk(img + "ArenaFill2850.png"), uc = Renk(img + "ArenaCap2850.png");
         Assert.EndsWith("exit=0", Yardim.Kos("mono", root + "IronArenaLauncher.exe --render " + png + " indir 2730 40 h:web"));
         using (var b = new Bitmap(png)) {
@@ -71,7 +71,7 @@ public class LauncherTests {
         try {
             string w = Yardim.Pencere(30);
             Func<Color> cubuk = () => { Yardim.Kos("import", "-window " + w + " " + root + "ekran.png"); using (var b = new Bitmap(root + "ekran.png")) return b.GetPixel(590, 870); };
-            Color dolgu = Renk(Path.Combine(Yardim.Kok, "002_part", "src", "ArenaFill2850.png"));
+            Color dolgu = Renk(Path.Combine(Yardim.Kok, "IronArenaLauncher", "src", "ArenaFill2850.png"));
             Assert.True(Yardim.Bekle(() => cubuk() == dolgu, 30));
             // START is active once "Update Completed" shows, a moment after the bar is full.
             Assert.True(Yardim.Bekle(() => { Yardim.Kos("xdotool", "mousemove --window " + w + " 700 870 click 1"); return cubuk() != dolgu; }, 10));
