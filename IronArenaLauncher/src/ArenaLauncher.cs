@@ -124,7 +124,7 @@ sealed class ArenaLauncher : Form {
                                           out IntPtr bits, IntPtr hSection, uint offset);
 
     byte[][] btnSpr = new byte[8][];
-    int[] btnW = new int[4], btnHh = new int[4], btnSt = new int[4];
+    int[] btnW = new int[4], btnH = new int[4], btnSt = new int[4];
     string cizilenVurgu = "";
     int kirliY0 = int.MaxValue, kirliY1 = -1;
 
@@ -145,11 +145,11 @@ sealed class ArenaLauncher : Form {
     string release = "";
     int cizilenUc = -99;
     string cizilenYazi = null;
-    float s = 1f;
+    float olcek = 1f;
     string hover = "", pressed = "";
     int hedefW = IW, hedefH = IH;
 
-    static Mutex tekKopya3248;
+    static Mutex tekKopyaMutex;
 
     [STAThread]
     static int Main(string[] a) {
@@ -176,14 +176,14 @@ sealed class ArenaLauncher : Form {
                 // Named per client folder, so launchers in different installs do not block each
                 // other.
                 using (var tekil = new Mutex(true, PatchCore.MutexName(f.root) + "-launcher", out tekKopya)) {
-                    tekKopya3248 = tekil;
+                    tekKopyaMutex = tekil;
                     if (!tekKopya) {
                         MessageBox.Show("Bu client klasöründe launcher zaten açık.", "ObvoDex");
                         return 1;
                     }
                     try {
                         Application.Run(f);
-                    } finally { if (tekKopya3248 != null) { try { tekil.ReleaseMutex(); } catch { } } }
+                    } finally { if (tekKopyaMutex != null) { try { tekil.ReleaseMutex(); } catch { } } }
                 }
             }
             return 0;
@@ -223,14 +223,14 @@ sealed class ArenaLauncher : Form {
         uc = Bytes("ArenaCap2850.png", PixelFormat.Format32bppArgb, out w, out h, out st);
         // The cap strip must be 14 wide, which is CapFill + CapAfter (8 + 6). Doldur indexes it
         // with that width.
-        if (w != 14 || h != SH) throw new IOException("Dolgu ucu boyutu beklenmiyor.");
+        if (w != CapFill + CapAfter || h != SH) throw new IOException("Dolgu ucu boyutu beklenmiyor.");
         for (int b = 0; b < 4; b++)
             for (int vv = 0; vv < 2; vv++) {
                 btnSpr[b * 2 + vv] = Bytes("Btn2850-" + BtnDosya[b] + "-" + (vv == 0 ? "h" : "p") + ".png",
                                            PixelFormat.Format32bppArgb, out w, out h, out st);
                 // Hover and pressed sprites for the same button overwrite the same size slots, so
                 // both images must have equal size.
-                btnW[b] = w; btnHh[b] = h; btnSt[b] = st;
+                btnW[b] = w; btnH[b] = h; btnSt[b] = st;
             }
         buf = new byte[zemin.Length];
 
@@ -250,8 +250,8 @@ sealed class ArenaLauncher : Form {
         // The scale fits the window into the working area of the screen under the cursor, leaving
         // an 8 px margin, and never enlarges. For example, a 1366x728 work area gives
         // min(1358/1671, 720/959) ≈ 0.751.
-        s = Math.Min(1f, Math.Min((wa.Width - 8) / (float)IW, (wa.Height - 8) / (float)IH));
-        hedefW = (int)Math.Round(IW * s); hedefH = (int)Math.Round(IH * s);
+        olcek = Math.Min(1f, Math.Min((wa.Width - 8) / (float)IW, (wa.Height - 8) / (float)IH));
+        hedefW = (int)Math.Round(IW * olcek); hedefH = (int)Math.Round(IH * olcek);
         ClientSize = new Size(hedefW, hedefH);
         StartPosition = FormStartPosition.CenterScreen;
         Compose(true);
@@ -341,7 +341,7 @@ sealed class ArenaLauncher : Form {
         try { MessageBox.Show(this, m, "ObvoDex", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
     }
 
-    void AvYardim3629() {
+    void AvYardim() {
         if (preview) return;
         try {
             string m =
@@ -396,7 +396,7 @@ sealed class ArenaLauncher : Form {
         int i = Array.IndexOf(BtnId, v.Substring(2));
         if (i < 0) return;
         int py = BtnYer[i, 1] + OY;
-        Kirli(py, py + btnHh[i] - 1);
+        Kirli(py, py + btnH[i] - 1);
     }
 
     /// <summary>
@@ -447,7 +447,7 @@ sealed class ArenaLauncher : Form {
         int i = Array.IndexOf(BtnId, v.Substring(2));
         if (i < 0) return;
         byte[] sp = btnSpr[i * 2 + (v[0] == 'p' ? 1 : 0)];
-        for (int yy = 0, hh = btnHh[i], st = btnSt[i]; yy < hh; yy++) {
+        for (int yy = 0, hh = btnH[i], st = btnSt[i]; yy < hh; yy++) {
             // Sprite rows use their own stride. Destination rows are the button's place in the
             // image, moved down by OY.
             int k = yy * st, o = (BtnYer[i, 1] + OY + yy) * zStride + BtnYer[i, 0] * 3;
@@ -579,8 +579,8 @@ sealed class ArenaLauncher : Form {
                 for (int yy = 0; yy < d.Height; yy++)
                     Marshal.Copy(v, yy * ara.Stride, dibBits + (y0 + yy) * IW * 4, IW * 4);
             } finally { tam32.UnlockBits(ara); }
-        } else using (var ldpi = new Bitmap(w, h, PixelFormat.Format32bppPArgb)) {
-            using (var g = Graphics.FromImage(ldpi)) {
+        } else using (var olcekli = new Bitmap(w, h, PixelFormat.Format32bppPArgb)) {
+            using (var g = Graphics.FromImage(olcekli)) {
                 g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
@@ -592,14 +592,14 @@ sealed class ArenaLauncher : Form {
                                 GraphicsUnit.Pixel, ia);
                 }
             }
-            var d = ldpi.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly,
+            var d = olcekli.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly,
                                   PixelFormat.Format32bppPArgb);
             try {
                 byte[] v = new byte[d.Stride * h];
                 Marshal.Copy(d.Scan0, v, 0, v.Length);
                 for (int yy = 0; yy < h; yy++)
                     Marshal.Copy(v, yy * d.Stride, dibBits + yy * w * 4, w * 4);
-            } finally { ldpi.UnlockBits(d); }
+            } finally { olcekli.UnlockBits(d); }
         }
         var sz = new SIZE { cx = w, cy = h };
         var pt = new POINT { x = 0, y = 0 };
@@ -610,9 +610,9 @@ sealed class ArenaLauncher : Form {
     }
 
     string HitTest(Point p) {
-        // Mouse positions are in scaled window pixels. Dividing by s maps them back to the
+        // Mouse positions are in scaled window pixels. Dividing by olcek maps them back to the
         // 1671x959 image coordinates of the rectangles.
-        int x = (int)(p.X / s), y = (int)(p.Y / s);
+        int x = (int)(p.X / olcek), y = (int)(p.Y / olcek);
         if (RClose.Contains(x, y)) return "close";
         if (RStart.Contains(x, y)) return "start";
         if (RHome.Contains(x, y)) return "web";
@@ -712,7 +712,7 @@ sealed class ArenaLauncher : Form {
             try { ConfigureGame(); } catch { }
             if (session != null) {
                 string updater = Path.Combine(root, "ObvoDexUpdater.exe");
-                // The updater is started only when its SHA-256-style hash matches the fixed value,
+                // The updater is started only when its SHA-256 hash matches the fixed value,
                 // so a changed file is never run.
                 if (!File.Exists(updater) || PatchCore.HashFile(updater) !=
                     "958ac6a02eba88586320c9fcd4416df151aece19746d5878eba41894990243fd")
@@ -802,8 +802,7 @@ sealed class ArenaLauncher : Form {
                     try {
                         // Login reachability is a plain TCP connect with a 5 s limit. Any error
                         // counts as offline.
-                        var ok = c.ConnectAsync(Host, 16100).Wait(5000);
-                        return ok && c.Connected;
+                        return c.ConnectAsync(Host, 16100).Wait(5000) && c.Connected;
                     } catch { return false; }
                 }
             });
@@ -839,7 +838,7 @@ sealed class ArenaLauncher : Form {
             if (!File.Exists(exe)) {
                 Log("GAME_EXE_MISSING");
                 if (!Visible) { Show(); Activate(); }
-                AvYardim3629();
+                AvYardim();
                 return;
             }
             try {
@@ -848,7 +847,7 @@ sealed class ArenaLauncher : Form {
             } catch (System.ComponentModel.Win32Exception) {
                 Log("GAME_EXE_BLOCKED");
                 if (!Visible) { Show(); Activate(); }
-                AvYardim3629();
+                AvYardim();
                 return;
             }
             started = DateTime.UtcNow;
@@ -859,7 +858,7 @@ sealed class ArenaLauncher : Form {
             Hide();
             // The single-instance mutex is released once the game starts, so a new launcher can
             // open while this hidden one waits.
-            try { if (tekKopya3248 != null) { tekKopya3248.ReleaseMutex(); tekKopya3248 = null; } } catch { }
+            try { if (tekKopyaMutex != null) { tekKopyaMutex.ReleaseMutex(); tekKopyaMutex = null; } } catch { }
             Log("LAUNCHER_GIZLENDI");
         } catch (Exception ex) {
             Log(ex.ToString());
@@ -876,7 +875,7 @@ sealed class ArenaLauncher : Form {
                 if (!Visible) { Show(); Activate(); }
                 // An exit within 12 s of starting is treated as blocked by antivirus. Later exits
                 // get a general message.
-                if ((DateTime.UtcNow - started).TotalSeconds < 12) { Log("GAME_EXITED_FAST_3629"); AvYardim3629(); }
+                if ((DateTime.UtcNow - started).TotalSeconds < 12) { Log("GAME_EXITED_FAST_3629"); AvYardim(); }
                 else Uyari("Oyun kapandı. Başlangıç hatası varsa ObvoDex-startup.log dosyasını kontrol edin.");
                 return;
             }

@@ -108,7 +108,7 @@ public class LauncherTests {
         using (var f = Form()) {
             Func<int, int, string> vur = (x, y) => (string)Cagir(f, "HitTest", new Point(x, y));
             Assert.Equal(new[] { "close", "start", "web", "options", "" }, new[] { vur(1592, 56), vur(645, 840), vur(1327, 904), vur(1346, 852), vur(1646, 108) });
-            Ver(f, "s", 0.5f);
+            Ver(f, "olcek", 0.5f);
             Assert.Equal("start", vur(330, 430));
             Assert.False((bool)Cagir(f, "Active", "start"));
             Assert.True((bool)Cagir(f, "Active", "web"));
