@@ -71,12 +71,12 @@ internal static class SrcGomucu {
     int p = 4;
     for (uint i = 0; i < sayi; i++) {
       if (p + 4 > hdr.Length) throw new InvalidDataException("hdr bozuk");
-      int al = (int)BitConverter.ToUInt32(hdr, p); p += 4;
+      int adUzunluk = (int)BitConverter.ToUInt32(hdr, p); p += 4;
       // A name length outside 1..1024, or one that leaves too few bytes for the name plus offset
       // and size, means the index is corrupt.
-      if (al <= 0 || al > 1024 || p + al + 8 > hdr.Length) throw new InvalidDataException("hdr bozuk");
+      if (adUzunluk <= 0 || adUzunluk > 1024 || p + adUzunluk + 8 > hdr.Length) throw new InvalidDataException("hdr bozuk");
       Girdi g = new Girdi();
-      g.Ad = Encoding.ASCII.GetString(hdr, p, al); p += al;
+      g.Ad = Encoding.ASCII.GetString(hdr, p, adUzunluk); p += adUzunluk;
       g.Ofset = BitConverter.ToUInt32(hdr, p);
       g.Boyut = BitConverter.ToUInt32(hdr, p + 4);
       p += 8;
@@ -112,21 +112,21 @@ internal static class SrcGomucu {
         if (g != null && g.Boyut == (uint)veri.Length && AyniMi(src, g.Ofset, veri)) { ayni++; continue; }
 
         // Her zaman dosyanın SONUNA yazılır
-        long reset = src.Length;
+        long ofset = src.Length;
         // Offsets and sizes are stored as 32-bit values, so a write that would end past
         // uint.MaxValue is skipped instead of letting the offset wrap.
-        if (reset + veri.LongLength > uint.MaxValue) {
+        if (ofset + veri.LongLength > uint.MaxValue) {
           atlanan++;
           if (log != null) log("SRC_GOM_DOLU " + taban + ".src");
           continue;
         }
-        src.Seek(reset, SeekOrigin.Begin);
+        src.Seek(ofset, SeekOrigin.Begin);
         src.Write(veri, 0, veri.Length);
 
-        if (g != null) { g.Ofset = (uint)reset; g.Boyut = (uint)veri.Length; guncel++; }
+        if (g != null) { g.Ofset = (uint)ofset; g.Boyut = (uint)veri.Length; guncel++; }
         else {
           g = new Girdi();
-          g.Ad = ad; g.Ofset = (uint)reset; g.Boyut = (uint)veri.Length;
+          g.Ad = ad; g.Ofset = (uint)ofset; g.Boyut = (uint)veri.Length;
           indeks.Add(g); sozluk[ad] = g;
           yeni++;
         }
@@ -174,7 +174,7 @@ internal static class SrcGomucu {
   }
 
   static bool AyniMi(FileStream src, uint ofset, byte[] veri) {
-    if ((long)ofset + veri.LongLength > src.Length) return false;
+    if (ofset + veri.LongLength > src.Length) return false;
     byte[] mevcut = new byte[veri.Length];
     src.Seek(ofset, SeekOrigin.Begin);
     int okundu = 0;
