@@ -715,7 +715,7 @@ sealed class ArenaLauncher : Form {
                 // The updater is started only when its SHA-256 hash matches the fixed value,
                 // so a changed file is never run.
                 if (!File.Exists(updater) || PatchCore.HashFile(updater) !=
-                    "958ac6a02eba88586320c9fcd4416df151aece19746d5878eba41894990243fd")
+                    "89da12381536f6a26ec75d5ca99c9af82668b433e19dd9facb195ff6ffb877d0")
                     throw new IOException("Updater eksik veya doğrulanamadı. Geçiş ZIP'ini yeniden uygulayın.");
                 var psi = new ProcessStartInfo(updater, "--apply " + PatchCore.Quote(root) + " " + session
                     + " " + Process.GetCurrentProcess().Id);

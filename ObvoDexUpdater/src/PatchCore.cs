@@ -57,7 +57,7 @@ internal static class PatchCore {
             // Device names stay reserved whatever the extension, so only the part before the first
             // dot is compared. For example, "nul.txt" gives "NUL" and is rejected.
             string upper = part.Split('.')[0].ToUpperInvariant();
-            if (new[] { "CON", "PRN", "AUX", "NUL", "CLOCK$" }.Contains(upper) || System.Text.RegularExpressions.Regex.IsMatch(upper, @"^(COM|LPT)[0-9]+$")) { throw new InvalidDataException("Ayrılmış dosya adı."); }
+            if (new[] { "CON", "PRN", "AUX", "NUL", "CLOCK$" }.Contains(upper) || Regex.IsMatch(upper, @"^(COM|LPT)[0-9]+$")) { throw new InvalidDataException("Ayrılmış dosya adı."); }
         }
         bool allowed = parts.Length == 1 ? RootFiles.Contains(name, StringComparer.OrdinalIgnoreCase) : Folders.Contains(parts[0], StringComparer.OrdinalIgnoreCase) && Extensions.Contains(Path.GetExtension(name), StringComparer.OrdinalIgnoreCase);
         if (!allowed) { throw new InvalidDataException("Oyuncu patch'inde izin verilmeyen dosya: " + name); }
@@ -97,8 +97,7 @@ internal static class PatchCore {
         byte[] signature = Convert.FromBase64String(envelope.signature);
         // Provider type 24 is the RSA/AES provider, which supports SHA-256 signatures. Keys are
         // not persisted, so nothing is left in the machine key store.
-        var csp = new CspParameters(24);
-        using (var rsa = new RSACryptoServiceProvider(csp)) {
+        using (var rsa = new RSACryptoServiceProvider(new CspParameters(24))) {
             rsa.PersistKeyInCsp = false;
             rsa.FromXmlString(Trust.PublicKeyXml);
             if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) { throw new InvalidDataException("Güncelleme imzası geçersiz."); }
@@ -124,7 +123,7 @@ internal static class PatchCore {
             ValidateName(f.path);
             // Duplicates are compared case-insensitively, matching the file system, so that two
             // entries cannot target the same file.
-            if (!names.Add(f.path) || f.size < 0 || f.size > MaxFileSize || f.sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(f.sha256, "^[a-f0-9]{64}$")) { throw new InvalidDataException("Geçersiz/tekrarlı dosya kaydı."); }
+            if (!names.Add(f.path) || f.size < 0 || f.size > MaxFileSize || f.sha256 == null || !Regex.IsMatch(f.sha256, "^[a-f0-9]{64}$")) { throw new InvalidDataException("Geçersiz/tekrarlı dosya kaydı."); }
             total += f.size;
         }
         // The whole release is capped at 8 GiB. Notes must be present, even if empty.

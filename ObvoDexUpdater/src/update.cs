@@ -22,7 +22,6 @@ internal sealed class UpdateForm : Form
 }
 internal static class Updater
 {
- static Action<string,int> onProgress;
  /// <summary>
  /// Exactly four arguments are required: mode, root, id and parent process id. Headless mode prints
  /// UPDATE_APPLIED on success; any failure returns exit code 1.
@@ -43,7 +42,7 @@ internal static class Updater
  }
 }
 internal sealed class PatchFile{public string path,sha256;public long size;}
-internal sealed class PatchManifest{public string app;public int release,protocol;public string created,expires,notes;public System.Collections.Generic.List<PatchFile> files;}
+internal sealed class PatchManifest{public string app;public int release,protocol;public string created,expires,notes;public List<PatchFile> files;}
 internal sealed class PatchEnvelope{public string payload,signature;}
 internal sealed class JournalEntry{public string path,oldHash,newHash;public bool existed,prepared;}
-internal sealed class PatchJournal{public string id,oldManifest;public bool completed;public System.Collections.Generic.List<JournalEntry> entries=new System.Collections.Generic.List<JournalEntry>();}
+internal sealed class PatchJournal{public string id,oldManifest;public bool completed;public List<JournalEntry> entries=new List<JournalEntry>();}
